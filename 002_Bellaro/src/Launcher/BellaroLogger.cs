@@ -1,0 +1,49 @@
+using System.Diagnostics;
+using System.ComponentModel;
+using UnityEngine;
+
+namespace Bellaro.Launcher
+{
+    public static class BellaroLogger
+    {
+        [Description("エラーレベル")]
+        enum ErrorLevel
+        {
+            [Description("デバッグ")]
+            Debug,
+            [Description("情報")]
+            Info,
+            [Description("警告")]
+            Warning,
+            [Description("エラー")]
+            Error,
+        }
+
+        /// ログを出力するかどうか
+        public static void SetEnable(bool logEnabled)
+        {
+            UnityEngine.Debug.unityLogger.logEnabled = logEnabled;
+        }
+
+        /// ログを出力
+        public static void Log(object message)
+        {
+        }
+
+        /// エラーレベルをErrorに設定してログを出力
+        public static void LogError(object message)
+        {
+        }
+
+        /// エラーレベルをWarningに設定してログを出力
+        public static void LogWarning(object message)
+        {
+        }
+
+        [Conditional("UNITY_EDITOR")]
+        [Conditional("DEVELOPMENT_BUILD")]
+        private static void LogForClient(object message, ErrorLevel errorLevel)
+        {
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Bellaro.Share.Data.ApiInterface
+{
+    public abstract class ApiRequestBase
+    {
+    }
+
+    public abstract class ApiResponseBase
+    {
+    }
+}

@@ -122,7 +122,7 @@ public class LauncherUpdateViewController : MonoBehaviour
 		}
 
 		var errorCode = _downloadView.GetErrorCode();
-		if (errorCode != ErrorCode.Default)
+		if (errorCode != ErrorCode.None)
 		{
 			_downloadView.gameObject.SetActive(false);
 			_errorView.SetupForLauncherDownloadError(errorCode);

@@ -1,7 +1,7 @@
 using System.IO;
 using UnityEngine;
 
-using static Bellaro.Share.Data.ApiInterface.Auth;
+using Bellaro.Share.Data.ApiInterface.Auth;
 using Bellaro.Share.Utils;
 
 namespace Bellaro.Launcher

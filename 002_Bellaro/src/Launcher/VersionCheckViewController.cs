@@ -13,7 +13,8 @@ namespace Bellaro.Launcher
 {
 public class VersionCheckViewController : MonoBehaviour
 {
-    private const string URL = "https://prd1-auth.game.example/api/launcher/getLauncherData";
+    // LAUNCHER_API_URLが設定されていればそちらに接続する
+    private static string URL => Environment.GetEnvironmentVariable("LAUNCHER_API_URL") ?? "https://prd1-auth.game.example/api/launcher/getLauncherData";
     private const float TimeOut = 10;
 
     [SerializeField]

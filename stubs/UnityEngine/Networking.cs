@@ -105,17 +105,15 @@ namespace UnityEngine.Networking
                         failure = $"HTTP/1.1 {responseCode} {response.StatusDescription}";
                     }
                 }
+                downloadHandler?.OnComplete();
             }
             catch (Exception e)
             {
-                failure = e.Message;
+                failure = failure ?? e.Message;
             }
-            finally
-            {
-                error = _disposed ? null : failure;
-                downloadHandler?.OnComplete();
-                _isDone = true;
-            }
+
+            error = _disposed ? null : failure;
+            _isDone = true;
         }
 
         /// Drops a request still running.

@@ -89,11 +89,11 @@ namespace UnityEngine
             }
         }
 
-        /// Runs frames until the condition holds (true) or the player quits or the time runs out (false).
+        /// Runs frames, one at least, until the condition holds (true) or the player quits or the time runs out (false).
         public bool RunUntil(Func<bool> condition, double timeoutSeconds = 30)
         {
             var clock = Stopwatch.StartNew();
-            while (!condition())
+            do
             {
                 if (HasQuit || clock.Elapsed.TotalSeconds > timeoutSeconds)
                 {
@@ -103,6 +103,7 @@ namespace UnityEngine
                 Frame();
                 Thread.Sleep(FrameMilliseconds);
             }
+            while (!condition());
 
             return true;
         }

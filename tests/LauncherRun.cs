@@ -42,7 +42,8 @@ namespace Bellaro.Tests
     public class LauncherRun : IDisposable
     {
         public readonly string Root = Path.Combine(Path.GetTempPath(), "bellaro-test-" + Guid.NewGuid().ToString("N"));
-        public readonly StringWriter Output = new StringWriter();
+        private readonly StringWriter _output = new StringWriter();
+        private readonly TextWriter _synchronizedOutput;
         public readonly LauncherServer Server;
         public Player Player;
         private readonly RegistryValue _registry = new RegistryValue();
@@ -52,10 +53,17 @@ namespace Bellaro.Tests
         {
             Directory.CreateDirectory(ServerPath("launcher", Launcher.LauncherConst.Version));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
-            Console.SetOut(TextWriter.Synchronized(Output));
+            _synchronizedOutput = TextWriter.Synchronized(_output);
+            Console.SetOut(_synchronizedOutput);
             Debug.unityLogger.logEnabled = false;
             Server = new LauncherServer(FreePort(), ServerPath());
             Environment.SetEnvironmentVariable("LAUNCHER_API_URL", Server.ApiUrl);
+        }
+
+        /// What the launcher and the server printed so far.
+        public string Output
+        {
+            get { lock (_synchronizedOutput) return _output.ToString(); }
         }
 
         public string InstallPath => Path.Combine(Root, "install");

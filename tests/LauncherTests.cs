@@ -14,7 +14,7 @@ namespace Bellaro.Tests
     {
         private static readonly ErrorTextDataHolder Texts = LauncherExample.LoadErrorTextDataHolder();
 
-        private static int Count(LauncherRun run, string text) => Regex.Matches(run.Output.ToString(), Regex.Escape(text)).Count;
+        private static int Count(LauncherRun run, string text) => Regex.Matches(run.Output, Regex.Escape(text)).Count;
 
         [Fact]
         public void StartShowsTheVersionCheckThenTheAssetsErrorWhoseButtonRetries()
@@ -83,7 +83,7 @@ namespace Bellaro.Tests
                 run.WaitFor("_textTitle: " + Texts.Get(ErrorCode.HardMaintenance).Title);
                 Assert.Contains("Error:5", run.Player.Screen());
                 run.Player.Click("_errorView");
-                Assert.Contains("OpenURL: " + LauncherConst.UrlX, run.Output.ToString());
+                Assert.Contains("OpenURL: " + LauncherConst.UrlX, run.Output);
             }
         }
 
@@ -113,7 +113,7 @@ namespace Bellaro.Tests
                 Assert.Equal(3 * 1024 * 1024, new FileInfo(Path.Combine(appPath, "data", "a.bin")).Length);
                 Assert.True(File.Exists(GameManager.Instance.LocalCatalogPath));
                 Assert.False(File.Exists(GameManager.Instance.DownloadCatalogPath));
-                Assert.Matches("OpenURL: " + Regex.Escape(appPath + Path.DirectorySeparatorChar) + @"\w+\.exe", run.Output.ToString());
+                Assert.Matches("OpenURL: " + Regex.Escape(appPath + Path.DirectorySeparatorChar) + @"\w+\.exe", run.Output);
             }
         }
 
@@ -182,14 +182,14 @@ namespace Bellaro.Tests
                 player.Click("_buttonUpdate");
                 run.WaitFor("_textTitle: " + Texts.LauncherDownloadErrorData.Title);
 
-                var installer = Regex.Match(run.Output.ToString(), @"GET /(launcher/1\.0\.3/[^ ]+) 404").Groups[1].Value;
+                var installer = Regex.Match(run.Output, @"GET /(launcher/1\.0\.3/[^ ]+) 404").Groups[1].Value;
                 File.WriteAllText(run.ServerPath(installer), "installer");
                 player.Click("_launcherUpdateViewController/_errorView");
                 Assert.True(player.RunUntil(() => player.HasQuit));
 
                 var local = Path.Combine(GameManager.Instance.TempDirectoryPath, Path.GetFileName(installer));
                 Assert.Equal("installer", File.ReadAllText(local));
-                Assert.Contains("OpenURL: " + local, run.Output.ToString());
+                Assert.Contains("OpenURL: " + local, run.Output);
             }
         }
 

@@ -2,7 +2,7 @@
 //   app/Win64/VERSION/...   the app's files of each version (the newest is AppVersion)
 //   launcher/VERSION/...    the launcher's installer of each version (the newest is LauncherVersion)
 //   maintenance             while this file exists, the API answers 503 "maintenance-mode"
-// It answers with the launcher's own types and MessagePack; AppCatalog.bin is made from the app files.
+// It answers with the launcher's own types and MessagePack; AppCatalog.bin is made from the app files unless one is there.
 using System;
 using System.IO;
 using System.Linq;
@@ -99,13 +99,13 @@ namespace Bellaro.Stubs
                 {
                     var file = Path.Combine(_folder, path.TrimStart('/'));
                     var directory = Path.GetDirectoryName(file);
-                    if (request.HttpMethod == "GET" && Path.GetFileName(file) == "AppCatalog.bin" && Directory.Exists(directory))
-                    {
-                        Send(response, 200, MessagePackSerializer.Serialize(Catalog(directory)));
-                    }
-                    else if (request.HttpMethod == "GET" && File.Exists(file))
+                    if (request.HttpMethod == "GET" && File.Exists(file))
                     {
                         Send(response, 200, File.ReadAllBytes(file));
+                    }
+                    else if (request.HttpMethod == "GET" && Path.GetFileName(file) == "AppCatalog.bin" && Directory.Exists(directory))
+                    {
+                        Send(response, 200, MessagePackSerializer.Serialize(Catalog(directory)));
                     }
                     else
                     {

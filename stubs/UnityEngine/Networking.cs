@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.Networking: UnityWebRequest does real HTTP (HttpWebRequest) on a thread of its own
-// and hands the body to its download handler, as Unity does; only the members that the launcher's scripts call.
+// and hands the body to its download handler between frames, as Unity does on its main thread, and not after
+// Dispose; only the members that the launcher's scripts call.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -88,12 +89,12 @@ namespace UnityEngine.Networking
                 {
                     responseCode = (long)response.StatusCode;
                     _length = response.ContentLength;
-                    downloadHandler?.OnContentLength((ulong)Math.Max(0, _length));
+                    MainThread(handler => { handler.OnContentLength((ulong)Math.Max(0, _length)); return true; });
                     var buffer = downloadHandler?.ReceiveBuffer ?? new byte[16384];
                     int count;
                     while ((count = stream.Read(buffer, 0, buffer.Length)) > 0 && !_disposed)
                     {
-                        if (downloadHandler != null && !downloadHandler.OnData(buffer, count))
+                        if (!MainThread(handler => handler.OnData(buffer, count)))
                         {
                             throw new IOException("The download handler refused the data");
                         }
@@ -105,7 +106,7 @@ namespace UnityEngine.Networking
                         failure = $"HTTP/1.1 {responseCode} {response.StatusDescription}";
                     }
                 }
-                downloadHandler?.OnComplete();
+                MainThread(handler => { handler.OnComplete(); return true; });
             }
             catch (Exception e)
             {
@@ -114,6 +115,15 @@ namespace UnityEngine.Networking
 
             error = _disposed ? null : failure;
             _isDone = true;
+        }
+
+        /// Calls the download handler between frames, unless there is none or the request was disposed.
+        private bool MainThread(Func<DownloadHandler, bool> call)
+        {
+            lock (Player.MainThread)
+            {
+                return downloadHandler == null || _disposed || call(downloadHandler);
+            }
         }
 
         /// Drops a request still running.

@@ -282,9 +282,13 @@ namespace UnityEngine
             }
         }
 
+        /// Held while the scripts run: download handlers are called between frames, as on Unity's main thread.
+        internal static readonly object MainThread = new object();
+
         /// As in Unity, an exception thrown by a callback or a click is logged and the loop goes on.
         private static void Invoke(Action action)
         {
+            lock (MainThread)
             try
             {
                 action();

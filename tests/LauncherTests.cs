@@ -57,6 +57,7 @@ namespace Bellaro.Tests
         [InlineData("no launcher version", ErrorCode.VersionCheckException)]
         [InlineData("wrong address", ErrorCode.NetworkError)]
         [InlineData("no answer", ErrorCode.NetworkTimeout)]
+        [InlineData("unreadable catalog", ErrorCode.NetworkDataError)]
         public void VersionCheckErrorsShowTheirCode(string fault, ErrorCode errorCode)
         {
             var silent = new TcpListener(IPAddress.Loopback, 0);
@@ -65,6 +66,7 @@ namespace Bellaro.Tests
             {
                 if (fault == "no launcher version") Directory.Delete(run.ServerPath("launcher"), true);
                 if (fault == "wrong address") Environment.SetEnvironmentVariable("LAUNCHER_API_URL", run.Server.BaseUrl + "api/none");
+                if (fault == "unreadable catalog") run.AppFile("1.0.0", "AppCatalog.bin", "broken");
                 if (fault == "no answer") Environment.SetEnvironmentVariable("LAUNCHER_API_URL", $"http://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/");
                 run.Start();
                 run.WaitFor($"_textErrorCode: Error:{(int)errorCode}");
@@ -168,6 +170,13 @@ namespace Bellaro.Tests
                 run.WaitFor("_buttonStart");
                 Assert.True(File.Exists(GameManager.Instance.LocalCatalogPath));
                 Assert.Equal(1, Count(run, "GET /app/Win64/1.1.0/added.bin"));
+
+                File.Delete(GameManager.Instance.LocalCatalogPath);
+                using (File.Open(Path.Combine(GameManager.Instance.AppDirectoryPath, "kept.bin"), FileMode.Open, FileAccess.Read, FileShare.None))
+                {
+                    run.Start();
+                    run.WaitFor($"_textErrorCode: Error:{(int)ErrorCode.FileDownloadException}");
+                }
             }
         }
 

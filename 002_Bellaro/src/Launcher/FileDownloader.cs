@@ -302,6 +302,11 @@ namespace Bellaro.Launcher
 
         private void SetError(ErrorCode errorCode)
         {
+            foreach (var worker in _workers)
+            {
+                worker.Dispose();
+            }
+
             _errorCode = errorCode;
             ChangeState(State.Error);
         }

@@ -159,7 +159,16 @@ public class VersionCheckViewController : MonoBehaviour
             return;
         }
 
-        _getLauncherDataResponse = MessagePackSerializer.Deserialize<GetLauncherDataResponse>(data);
+        try
+        {
+            _getLauncherDataResponse = MessagePackSerializer.Deserialize<GetLauncherDataResponse>(data);
+        }
+        catch (Exception e)
+        {
+            BellaroLogger.LogError(e.ToString());
+            SetError(ErrorCode.NetworkDataError);
+            return;
+        }
         BellaroLogger.LogWarning("LauncherVersion:" + _getLauncherDataResponse.LauncherVersion);
         BellaroLogger.LogWarning("AppVersion:" + _getLauncherDataResponse.AppVersion);
         BellaroLogger.LogWarning("LauncherDownloadUri:" + _getLauncherDataResponse.LauncherDownloadUri);
@@ -229,9 +238,14 @@ public class VersionCheckViewController : MonoBehaviour
     private void ProcessHashCheck()
     {
         _downloadInfoList.Clear();
+        _downloadSize = 0;
 
         var appCatalog = ReadAppCatalog(GameManager.Instance.DownloadCatalogPath);
-        if (appCatalog == null) return;
+        if (appCatalog == null)
+        {
+            SetError(ErrorCode.NetworkDataError);
+            return;
+        }
 
         var rootUrl = _getLauncherDataResponse.GetAppRootUrl();
         var rootPath = GameManager.Instance.AppDirectoryPath;
@@ -332,6 +346,13 @@ public class VersionCheckViewController : MonoBehaviour
     {
         if (!_task.IsCompleted)
         {
+            return;
+        }
+
+        if (_task.IsFaulted)
+        {
+            BellaroLogger.LogError(_task.Exception.ToString());
+            SetError(ErrorCode.FileDownloadException);
             return;
         }
 

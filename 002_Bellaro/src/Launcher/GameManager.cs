@@ -50,7 +50,7 @@ namespace Bellaro.Launcher
             RegistryUtil.WriteAppRootPath(path);
         }
 
-        public long GetTargetDiveAvailableFreeSpace()
+        public long GetTargetDriveAvailableFreeSpace()
         {
             if (string.IsNullOrEmpty(AppRootPath))
             {

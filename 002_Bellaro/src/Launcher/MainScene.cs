@@ -225,8 +225,8 @@ public class MainScene : MonoBehaviour
 
 		var downloadInfoList = _versionCheckViewController.GetDownloadInfoList();
 		var version = _versionCheckViewController.GetResponse().AppVersion;
-		var downloadSizet = _versionCheckViewController.GetDownloadSize();
-		_appDownloadViewController.Setup(downloadInfoList, version, downloadSizet);
+		var downloadSize = _versionCheckViewController.GetDownloadSize();
+		_appDownloadViewController.Setup(downloadInfoList, version, downloadSize);
 		_appDownloadViewController.gameObject.SetActive(true);
 
 		ChangeState(State.AppDownloadViewWait);

@@ -32,7 +32,7 @@ public class VersionCheckViewController : MonoBehaviour
         DownloadCatalogWait,
 
         HashCheck,
-        HashCHeckWait,
+        HashCheckWait,
 
         Finish,
         LauncherUpdate,
@@ -86,7 +86,7 @@ public class VersionCheckViewController : MonoBehaviour
             case State.HashCheck:
                 ProcessHashCheck();
                 break;
-            case State.HashCHeckWait:
+            case State.HashCheckWait:
                 ProcessHashCheckWait();
                 break;
             case State.Finish:
@@ -281,7 +281,7 @@ public class VersionCheckViewController : MonoBehaviour
                 }
             });
 
-            ChangeState(State.HashCHeckWait);
+            ChangeState(State.HashCheckWait);
         }
         else
         {
@@ -338,7 +338,7 @@ public class VersionCheckViewController : MonoBehaviour
                 }
             });
 
-            ChangeState(State.HashCHeckWait);
+            ChangeState(State.HashCheckWait);
         }
     }
 
@@ -361,7 +361,7 @@ public class VersionCheckViewController : MonoBehaviour
 
         if (_downloadSize > 0)
         {
-            var freeSpace = GameManager.Instance.GetTargetDiveAvailableFreeSpace();
+            var freeSpace = GameManager.Instance.GetTargetDriveAvailableFreeSpace();
             if (_downloadSize > freeSpace)
             {
                 SetError(ErrorCode.DiveAvailableFreeSpace,

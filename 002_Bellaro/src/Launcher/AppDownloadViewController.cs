@@ -155,10 +155,9 @@ public class AppDownloadViewController : MonoBehaviour
 				downloadInfo.LocalPath = localPath;
 				directoryNameSet.Add(Path.GetDirectoryName(downloadInfo.LocalPath));
 			}
-			var appDirectoryName = GameManager.Instance.AppDirectoryPath;
 			foreach (var directoryName in directoryNameSet)
 			{
-				var path = Path.Combine(appDirectoryName, directoryName);
+				var path = Path.Combine(appDirectoryPath, directoryName);
 
 				if (Directory.Exists(path) == false)
 				{

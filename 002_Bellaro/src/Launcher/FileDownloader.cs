@@ -139,8 +139,7 @@ namespace Bellaro.Launcher
 
             private void Error()
             {
-                string url = _unityWebRequest.url;
-                BellaroLogger.LogError($"Error: {url} {_unityWebRequest.error}");
+                BellaroLogger.LogError($"Error: {_unityWebRequest.url} {_unityWebRequest.error}");
                 Dispose();
                 _retryCount++;
                 if (_retryCount < MaxRetryCount)

@@ -35,7 +35,7 @@ namespace Bellaro.Launcher
             AppRootPath = RegistryUtil.ReadAppRootPath();
             if (string.IsNullOrEmpty(AppRootPath))
             {
-                AppRootPath = "C:\\RalvoVex\\";;
+                AppRootPath = "C:\\RalvoVex\\";
             }
 
             TempDirectoryPath = Path.Combine(Application.persistentDataPath, "Temp");
